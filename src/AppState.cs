@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace LansaNix.Windows;
@@ -19,6 +20,37 @@ internal sealed class AppState
     /// Reminder keys compare case-insensitively, so keys differing only in letter case share one
     /// entry.
     /// </summary>
+    // Filled in place on load; a replaced dictionary would lose the case-insensitive comparer.
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> SubscriptionReminders { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// LocalApplicationData\jalvitor holds the state, the staged updates and the core's config.
+    /// </summary>
+    internal static string Folder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalvitor");
+
+    private static string FilePath => Path.Combine(Folder, "state.json");
+
+    /// <summary>
+    /// A missing or unreadable file gives a new state, with new identifiers.
+    /// </summary>
+    public static AppState Load()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<AppState>(File.ReadAllText(FilePath)) ?? new AppState();
+        }
+        catch (Exception exception) when (exception is IOException or JsonException)
+        {
+            return new AppState();
+        }
+    }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
+    }
 }
