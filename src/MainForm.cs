@@ -24,6 +24,8 @@ internal sealed class MainForm : Form
     private readonly System.Windows.Forms.Timer _speedTimer, _healthTimer, _retryTimer, _debounceTimer;
     private readonly WindowsUpdateClient _updates;
     private VpnProfile? _profile;
+    // The route the tunnel was started with; the health check probes it even if the list changes.
+    private VpnRoute? _route;
     // Set while the user wants the tunnel up; cancelled by the power button or Exit.
     private CancellationTokenSource? _connection;
     private int _retrySeconds;
@@ -185,10 +187,8 @@ internal sealed class MainForm : Form
                 session = (await _api.ExchangeGoogleAsync(start.Ticket))?.Session;
             }
             _state.AccessToken = session.AccessToken;
-            _state.AccountJson = JsonSerializer.Serialize(session.Account);
-            _state.Save();
             _code.Text = "";
-            ShowAccount();
+            StoreAccount(session.Account);
             if (session.Profile != null) StoreProfile(session.Profile);
         }
         catch (Exception exception)
@@ -205,9 +205,7 @@ internal sealed class MainForm : Form
     {
         try
         {
-            _state.AccountJson = JsonSerializer.Serialize((await _api.GetAccountAsync(_state.AccessToken)).Account);
-            _state.Save();
-            ShowAccount();
+            StoreAccount((await _api.GetAccountAsync(_state.AccessToken)).Account);
             StoreProfile((await _api.GetProfileAsync(_state.AccessToken)).Profile);
         }
         catch (UnauthorizedAccessException)
@@ -219,6 +217,13 @@ internal sealed class MainForm : Form
             _routes.Items.Clear();
             ShowAccount();
         }
+    }
+
+    private void StoreAccount(AccountInfo account)
+    {
+        _state.AccountJson = JsonSerializer.Serialize(account);
+        _state.Save();
+        ShowAccount();
     }
 
     private void ShowAccount()
@@ -294,7 +299,7 @@ internal sealed class MainForm : Form
             return;
         }
         CancellationToken token = _connection!.Token;
-        VpnRoute route = _routes.SelectedItem as VpnRoute ?? _profile.Routes[0];
+        VpnRoute route = _route = _routes.SelectedItem as VpnRoute ?? _profile.Routes[0];
         _power.Busy = true;
         try
         {
@@ -321,10 +326,9 @@ internal sealed class MainForm : Form
     private async void CheckTunnel()
     {
         if (!_power.Connected || _power.Busy) return;
-        VpnRoute route = (VpnRoute)_routes.SelectedItem;
         try
         {
-            await _xray.CheckAsync(_profile!, route, _connection!.Token);
+            await _xray.CheckAsync(_profile!, _route!, _connection!.Token);
         }
         catch (Exception exception)
         {
