@@ -35,8 +35,7 @@ sealed class XrayController : IDisposable
             var wintun = Path.Combine(baseDirectory, "wintun.dll");
             if (!File.Exists(executable) || !File.Exists(wintun)) throw new TunnelStateException("Компоненты VPN повреждены. Переустановите jalvitor.");
 
-            var runtimeDirectory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalvitor", "runtime");
+            var runtimeDirectory = Path.Combine(AppState.Folder, "runtime");
             Directory.CreateDirectory(runtimeDirectory);
             _configPath = Path.Combine(runtimeDirectory, "xray.json");
 
